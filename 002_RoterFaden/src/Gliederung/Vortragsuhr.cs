@@ -25,6 +25,8 @@ public sealed partial class Vortragsuhr
     /// </summary>
     public TimeSpan Gelaufen => _angesammelt + (_seit is { } seit ? _jetzt() - seit : TimeSpan.Zero);
 
+    public bool Laeuft => _seit is not null;
+
     public void Starten()
     {
         // A second start does nothing, so a running interval is never restarted and lost.
