@@ -58,8 +58,8 @@ public partial class MainWindow : Window
                 return;
             }
 
-            var gelegt = wohin == Ablegen.Vor ? Sprache.T("«{0}» vor «{1}» gesetzt.", Kurz(ziel), Kurz(nah.Punkt))
-                       : wohin == Ablegen.Unter ? Sprache.T("«{0}» in «{1}» gesetzt.", Kurz(ziel), Kurz(nah.Punkt))
+            var gelegt = wohin == Ablegen.Davor ? Sprache.T("«{0}» vor «{1}» gesetzt.", Kurz(ziel), Kurz(nah.Punkt))
+                       : wohin == Ablegen.Hinein ? Sprache.T("«{0}» in «{1}» gesetzt.", Kurz(ziel), Kurz(nah.Punkt))
                        : Sprache.T("«{0}» hinter «{1}» gesetzt.", Kurz(ziel), Kurz(nah.Punkt));
             Nachher(ziel, gelegt);
         }

@@ -17,7 +17,7 @@ using RoterFaden.Lizenzierung;
 using RoterFaden.Planung;
 using RoterFaden.Sprachen;
 using Faden = RoterFaden.Gliederung.Faden;
-using Uhr = RoterFaden.Gliederung.Uhr;
+using Uhr = RoterFaden.Gliederung.Vortragsuhr;
 
 namespace RoterFaden.App;
 
@@ -174,6 +174,8 @@ public partial class MainWindow : Window
             // Eingabe neuer Punkt   /   Strg+Entf Punkt löschen
             case Key.Enter when !strg: PunktNeu_Click(this, new RoutedEventArgs()); e.Handled = true; break;
             case Key.Delete when strg: PunktLoeschen_Click(this, new RoutedEventArgs()); e.Handled = true; break;
+            // Strg+V mit einem Bild ohne Text: an den gewählten Punkt.
+            case Key.V when strg && BildAusZwischenablage(): e.Handled = true; break;
         }
     }
 

@@ -29,10 +29,11 @@ public class SpracheTests
         while (!File.Exists(Path.Combine(wurzel.FullName, "RoterFaden.slnx"))) wurzel = wurzel.Parent!;
         var tabelle = JsonSerializer.Deserialize<Dictionary<string, string>>(
             File.ReadAllText(Path.Combine(wurzel.FullName, "002_RoterFaden", "src", "Sprachen", "englisch.json")))!;
-        var fehlen = wurzel.EnumerateFiles("*.cs", SearchOption.AllDirectories)
+        IEnumerable<string> Texte(string muster, string ausdruck) => wurzel.EnumerateFiles(muster, SearchOption.AllDirectories)
             .Where(f => !f.FullName.Contains("Tests") && !f.FullName.Contains($"{Path.DirectorySeparatorChar}obj{Path.DirectorySeparatorChar}"))
-            .SelectMany(f => Regex.Matches(File.ReadAllText(f.FullName), @"\bT\(\s*""((?:[^""\\]|\\.)*)""")
-                .Select(m => Regex.Unescape(m.Groups[1].Value)))
+            .SelectMany(f => Regex.Matches(File.ReadAllText(f.FullName), ausdruck).Select(m => m.Groups[1].Value));
+        var fehlen = Texte("*.cs", @"\bT\(\s*""((?:[^""\\]|\\.)*)""").Select(Regex.Unescape)
+            .Concat(Texte("*.xaml", @"\b(?:Content|Text|ToolTip|Title|Header)=""([^""{]*\p{L}[^""]*)"""))
             .Where(text => !tabelle.ContainsKey(text)).Distinct().ToList();
         Assert.Empty(fehlen);
     }

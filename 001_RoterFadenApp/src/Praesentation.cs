@@ -1,0 +1,130 @@
+using System.IO;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
+using RoterFaden.Gliederung;
+using RoterFaden.Sprachen;
+
+namespace RoterFaden.App;
+
+/// <summary>Der Punkt, der gerade gezeigt wird, und was für sein Livebild aufgenommen wird.</summary>
+public sealed class Praesentation
+{
+    public Punkt? Punkt { get; set; }
+
+    /// <summary>Das zuletzt gefundene Fenster: es gewinnt, solange es passt.</summary>
+    nint _zuletzt;
+
+    byte[] _puffer = [];
+
+    /// <summary>Nimmt das Livebild des gezeigten Punktes auf; null, wenn er keines hat oder die Quelle fehlt.</summary>
+    public BitmapSource? Aufnehmen()
+    {
+        if (Punkt?.Live is not { NeuEinrichten: false } live || Rahmen(live) is not { Leer: false } r) return null;
+        if (!Bildschirm.Aufnehmen(r, ref _puffer)) return null;
+        Zwischenablagebild.UnbenutztenAlphaReparieren(_puffer);
+        return BitmapSource.Create(r.Breite, r.Hoehe, 96, 96, PixelFormats.Bgra32, null, _puffer, r.Breite * 4);
+    }
+
+    Bildschirm.Rechteck? Rahmen(Livequelle live)
+    {
+        if (live.Art == "bildschirm" || live.Art == "bereich" && !live.AmFenster)
+        {
+            var schirme = Bildschirm.Bildschirme();
+            if (live.Bildschirm < 0 || live.Bildschirm >= schirme.Count) return null;
+            var schirm = schirme[live.Bildschirm];
+            return live.Art == "bildschirm" ? schirm
+                : new(schirm.Links + live.X, schirm.Oben + live.Y, schirm.Links + live.X + live.Breite, schirm.Oben + live.Y + live.Hoehe);
+        }
+        if (Bildschirm.Finden(live, _zuletzt) is not { } fenster) return null;
+        _zuletzt = fenster.Kennung;
+        if (live.Art == "fenster") return Bildschirm.Ausschnitt(fenster);
+        var rahmen = Bildschirm.Rahmen(fenster.Kennung);
+        return new(rahmen.Links + live.X, rahmen.Oben + live.Y, rahmen.Links + live.X + live.Breite, rahmen.Oben + live.Y + live.Hoehe);
+    }
+}
+
+/// <summary>Das Fenster für das Publikum: auf dem zweiten Bildschirm, wo es einen gibt.</summary>
+public sealed class Praesentationsfenster : Window
+{
+    readonly TextBlock _text = Uebersetzer.OhneUebersetzung(new TextBlock
+    {
+        FontSize = 40, FontWeight = FontWeights.SemiBold, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(48, 36, 48, 24),
+    });
+    readonly Image _bild = new() { Stretch = Stretch.Uniform, Margin = new Thickness(48, 0, 48, 36) };
+
+    public Praesentationsfenster(Window haupt)
+    {
+        Title = Sprache.T("Präsentation");
+        WindowStyle = WindowStyle.None;
+        ResizeMode = ResizeMode.NoResize;
+        ShowInTaskbar = false;
+        Background = (Brush)Application.Current.FindResource("BgBrush");
+        _text.Foreground = (Brush)Application.Current.FindResource("TextBrush");
+        var flaeche = new DockPanel();
+        DockPanel.SetDock(_text, Dock.Top);
+        flaeche.Children.Add(_text);
+        flaeche.Children.Add(_bild);
+        Content = flaeche;
+
+        // Screens come in device pixels; the window is placed in device-independent units.
+        var schirme = Bildschirm.Bildschirme();
+        var mitte = haupt.PointToScreen(new Point(haupt.ActualWidth / 2, haupt.ActualHeight / 2));
+        var ziel = schirme.FirstOrDefault(s => !s.Enthaelt((int)mitte.X, (int)mitte.Y), schirme.FirstOrDefault());
+        var umrechnen = PresentationSource.FromVisual(haupt)?.CompositionTarget.TransformFromDevice ?? Matrix.Identity;
+        var oben = umrechnen.Transform(new Point(ziel.Links, ziel.Oben));
+        var unten = umrechnen.Transform(new Point(ziel.Rechts, ziel.Unten));
+        WindowStartupLocation = WindowStartupLocation.Manual;
+        Left = oben.X; Top = oben.Y; Width = unten.X - oben.X; Height = unten.Y - oben.Y;
+        // On a single screen it stays a window beside the main one; on another screen it fills it.
+        if (schirme.Count > 1) Loaded += (_, _) => WindowState = WindowState.Maximized;
+    }
+
+    /// <summary>Der Text des Punktes und sein erstes Bild; das Livebild kommt mit jedem Takt.</summary>
+    public void Zeigen(string text, string? bild)
+    {
+        _text.Text = text;
+        _bild.Source = null;
+        if (bild is null || !File.Exists(bild)) return;
+        try
+        {
+            var quelle = new BitmapImage();
+            quelle.BeginInit();
+            quelle.CacheOption = BitmapCacheOption.OnLoad;
+            quelle.UriSource = new Uri(bild);
+            quelle.EndInit();
+            _bild.Source = quelle;
+        }
+        catch (Exception ex) when (ex is IOException or NotSupportedException) { }
+    }
+
+    public void Livebild(BitmapSource bild) => _bild.Source = bild;
+}
+
+/// <summary>Die kleine Leiste des Vortragenden: der Punkt, Weiter, Pause, Zurücksetzen und die Uhr.</summary>
+public sealed class Steuerflaeche : Window
+{
+    public TextBlock Punkt { get; } = Uebersetzer.OhneUebersetzung(new TextBlock
+        { FontWeight = FontWeights.SemiBold, TextTrimming = TextTrimming.CharacterEllipsis, MaxWidth = 360, VerticalAlignment = VerticalAlignment.Center });
+    public Button Weiter { get; } = new() { Content = Sprache.T("Weiter ▶"), Margin = new Thickness(10, 0, 0, 0) };
+    public System.Windows.Controls.Primitives.ToggleButton Pause { get; } = new() { Content = Sprache.T("Pause"), Margin = new Thickness(6, 0, 0, 0) };
+    public Button Zuruecksetzen { get; } = new() { Content = Sprache.T("Uhr zurück"), Margin = new Thickness(6, 0, 0, 0) };
+    public TextBlock Satz { get; } = new() { Margin = new Thickness(12, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
+
+    public Steuerflaeche()
+    {
+        Title = Sprache.T("Steuerung");
+        Topmost = true;
+        WindowStyle = WindowStyle.ToolWindow;
+        ResizeMode = ResizeMode.NoResize;
+        SizeToContent = SizeToContent.WidthAndHeight;
+        ShowInTaskbar = false;
+        Background = (Brush)Application.Current.FindResource("TileBrush");
+        Foreground = Punkt.Foreground = (Brush)Application.Current.FindResource("TextBrush");
+        Weiter.Style = (Style)Application.Current.FindResource("Hauptknopf");
+        Satz.Foreground = (Brush)Application.Current.FindResource("MutedBrush");
+        Content = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(10),
+            Children = { Punkt, Weiter, Pause, Zuruecksetzen, Satz } };
+    }
+}
