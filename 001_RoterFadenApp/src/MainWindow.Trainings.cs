@@ -144,6 +144,8 @@ public partial class MainWindow
     /// <summary>Baut die Zeilen neu: je Punkt ein Eintrag, eingerückt nach seiner Ebene.</summary>
     void Zeigen()
     {
+        // The rows are rebuilt, so focus inside them would be lost; it goes back to the chosen row.
+        var fokus = PunktListe.IsKeyboardFocusWithin;
         _wirdGesetzt = true;
         PunktListe.Items.Clear();
         foreach (var (punkt, ebene) in _faden is null ? [] : MitEbene(_faden.Punkte, 0))
@@ -151,6 +153,8 @@ public partial class MainWindow
         _wirdGesetzt = false;
         if (_gewaehlt is not null) Waehlen(_gewaehlt);
         ZettelZeigen();
+        if (fokus && _gewaehlt is not null && EintragVon(_gewaehlt)?.Tag is Zeile zeile)
+            Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Loaded, () => zeile.Text.Focus());
     }
 
     ListBoxItem ZeileBauen(Punkt punkt, int ebene)

@@ -46,7 +46,12 @@ public partial class MainWindow
             _steuer.Pause.Checked += (_, _) => { if (!_steuerWirdGesetzt) _uhr.Anhalten(); };
             _steuer.Pause.Unchecked += (_, _) => { if (!_steuerWirdGesetzt) _uhr.Starten(); };
             _steuer.Zuruecksetzen.Click += (_, _) => _uhr.Zuruecksetzen();
-            _steuer.Closed += (_, _) => { if (_steuer is not null) VortragKnopf.IsChecked = false; };
+            _steuer.Closed += (_, _) =>
+            {
+                if (_steuer is null) return;
+                _steuer = null;
+                VortragKnopf.IsChecked = false;
+            };
             _steuer.Show();
             _takt.Start();
             Melden(Sprache.T("Vortrag — Leertaste hakt den Punkt ab und geht weiter."));
@@ -166,11 +171,19 @@ public partial class MainWindow
             var datei = Path.Combine(_ablage.Bilderordner(_faden.Titel), name);
             if (!File.Exists(datei)) { BilderListe.Children.Add(Leer(Sprache.T("Fehlt: {0}", name))); continue; }
             var bild = new BitmapImage();
-            bild.BeginInit();
-            bild.CacheOption = BitmapCacheOption.OnLoad;
-            bild.DecodePixelWidth = 400;
-            bild.UriSource = new Uri(datei);
-            bild.EndInit();
+            try
+            {
+                bild.BeginInit();
+                bild.CacheOption = BitmapCacheOption.OnLoad;
+                bild.DecodePixelWidth = 400;
+                bild.UriSource = new Uri(datei);
+                bild.EndInit();
+            }
+            catch (Exception ex) when (ex is IOException or NotSupportedException or FormatException)
+            {
+                BilderListe.Children.Add(Leer(Sprache.T("Unlesbar: {0}", name)));
+                continue;
+            }
             BilderListe.Children.Add(new Image { Source = bild, Margin = new Thickness(0, 6, 0, 0), ToolTip = name, Stretch = Stretch.Uniform });
         }
     }

@@ -68,17 +68,23 @@ public sealed class Praesentationsfenster : Window
         flaeche.Children.Add(_bild);
         Content = flaeche;
 
-        // Screens come in device pixels; the window is placed in device-independent units.
+        // With one screen it stays a window beside the main one; with more it fills the first other screen.
         var schirme = Bildschirm.Bildschirme();
         var mitte = haupt.PointToScreen(new Point(haupt.ActualWidth / 2, haupt.ActualHeight / 2));
-        var ziel = schirme.FirstOrDefault(s => !s.Enthaelt((int)mitte.X, (int)mitte.Y), schirme.FirstOrDefault());
+        if (schirme.FirstOrDefault(s => !s.Enthaelt((int)mitte.X, (int)mitte.Y)) is not { Leer: false } ziel)
+        {
+            WindowStyle = WindowStyle.SingleBorderWindow;
+            ResizeMode = ResizeMode.CanResize;
+            Width = 960; Height = 540;
+            return;
+        }
+        // Screens come in device pixels; the window is placed in device-independent units.
         var umrechnen = PresentationSource.FromVisual(haupt)?.CompositionTarget.TransformFromDevice ?? Matrix.Identity;
         var oben = umrechnen.Transform(new Point(ziel.Links, ziel.Oben));
         var unten = umrechnen.Transform(new Point(ziel.Rechts, ziel.Unten));
         WindowStartupLocation = WindowStartupLocation.Manual;
         Left = oben.X; Top = oben.Y; Width = unten.X - oben.X; Height = unten.Y - oben.Y;
-        // On a single screen it stays a window beside the main one; on another screen it fills it.
-        if (schirme.Count > 1) Loaded += (_, _) => WindowState = WindowState.Maximized;
+        Loaded += (_, _) => WindowState = WindowState.Maximized;
     }
 
     /// <summary>Der Text des Punktes und sein erstes Bild; das Livebild kommt mit jedem Takt.</summary>
@@ -96,7 +102,7 @@ public sealed class Praesentationsfenster : Window
             quelle.EndInit();
             _bild.Source = quelle;
         }
-        catch (Exception ex) when (ex is IOException or NotSupportedException) { }
+        catch (Exception ex) when (ex is IOException or NotSupportedException or FormatException) { }
     }
 
     public void Livebild(BitmapSource bild) => _bild.Source = bild;

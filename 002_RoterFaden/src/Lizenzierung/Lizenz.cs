@@ -38,7 +38,7 @@ public sealed class Lizenz : IDisposable
         _waechter.EnableRaisingEvents = true;
     }
 
-    public static string Preistext => Sprache.T("Die Lizenz kostet einmalig 49 € je Arbeitsplatz.");
+    public static string Preistext => Sprache.T("Preis und Kauf auf der Produktseite.");
 
     public string Standtext => Gueltig
         ? Sprache.T("Lizenziert für {0}.", Inhaber)
