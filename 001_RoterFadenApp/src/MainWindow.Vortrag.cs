@@ -169,19 +169,9 @@ public partial class MainWindow
         foreach (var name in _gewaehlt.Bilder)
         {
             var datei = Path.Combine(_ablage.Bilderordner(_faden.Titel), name);
-            if (!File.Exists(datei)) { BilderListe.Children.Add(Leer(Sprache.T("Fehlt: {0}", name))); continue; }
-            var bild = new BitmapImage();
-            try
+            if (Praesentationsfenster.Laden(datei, 400) is not { } bild)
             {
-                bild.BeginInit();
-                bild.CacheOption = BitmapCacheOption.OnLoad;
-                bild.DecodePixelWidth = 400;
-                bild.UriSource = new Uri(datei);
-                bild.EndInit();
-            }
-            catch (Exception ex) when (ex is IOException or NotSupportedException or FormatException)
-            {
-                BilderListe.Children.Add(Leer(Sprache.T("Unlesbar: {0}", name)));
+                BilderListe.Children.Add(Leer(File.Exists(datei) ? Sprache.T("Unlesbar: {0}", name) : Sprache.T("Fehlt: {0}", name)));
                 continue;
             }
             BilderListe.Children.Add(new Image { Source = bild, Margin = new Thickness(0, 6, 0, 0), ToolTip = name, Stretch = Stretch.Uniform });

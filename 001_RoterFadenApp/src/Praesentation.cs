@@ -34,15 +34,15 @@ public sealed class Praesentation
             var schirme = Bildschirm.Bildschirme();
             if (live.Bildschirm < 0 || live.Bildschirm >= schirme.Count) return null;
             var schirm = schirme[live.Bildschirm];
-            return live.Art == "bildschirm" ? schirm
-                : new(schirm.Links + live.X, schirm.Oben + live.Y, schirm.Links + live.X + live.Breite, schirm.Oben + live.Y + live.Hoehe);
+            return live.Art == "bildschirm" ? schirm : Bereich(live, schirm);
         }
         if (Bildschirm.Finden(live, _zuletzt) is not { } fenster) return null;
         _zuletzt = fenster.Kennung;
-        if (live.Art == "fenster") return Bildschirm.Ausschnitt(fenster);
-        var rahmen = Bildschirm.Rahmen(fenster.Kennung);
-        return new(rahmen.Links + live.X, rahmen.Oben + live.Y, rahmen.Links + live.X + live.Breite, rahmen.Oben + live.Y + live.Hoehe);
+        return live.Art == "fenster" ? Bildschirm.Ausschnitt(fenster) : Bereich(live, Bildschirm.Rahmen(fenster.Kennung));
     }
+
+    static Bildschirm.Rechteck Bereich(Livequelle live, Bildschirm.Rechteck von) =>
+        new(von.Links + live.X, von.Oben + live.Y, von.Links + live.X + live.Breite, von.Oben + live.Y + live.Hoehe);
 }
 
 /// <summary>Das Fenster für das Publikum: auf dem zweiten Bildschirm, wo es einen gibt.</summary>
@@ -92,17 +92,24 @@ public sealed class Praesentationsfenster : Window
     {
         _text.Text = text;
         _bild.Source = null;
-        if (bild is null || !File.Exists(bild)) return;
+        if (bild is not null) _bild.Source = Laden(bild);
+    }
+
+    /// <summary>Ein Bild von der Platte, ohne die Datei offen zu halten; null, wenn es fehlt oder unlesbar ist.</summary>
+    internal static BitmapImage? Laden(string datei, int breite = 0)
+    {
+        if (!File.Exists(datei)) return null;
         try
         {
-            var quelle = new BitmapImage();
-            quelle.BeginInit();
-            quelle.CacheOption = BitmapCacheOption.OnLoad;
-            quelle.UriSource = new Uri(bild);
-            quelle.EndInit();
-            _bild.Source = quelle;
+            var bild = new BitmapImage();
+            bild.BeginInit();
+            bild.CacheOption = BitmapCacheOption.OnLoad;
+            bild.DecodePixelWidth = breite;
+            bild.UriSource = new Uri(datei);
+            bild.EndInit();
+            return bild;
         }
-        catch (Exception ex) when (ex is IOException or NotSupportedException or FormatException) { }
+        catch (Exception ex) when (ex is IOException or NotSupportedException or FormatException) { return null; }
     }
 
     public void Livebild(BitmapSource bild) => _bild.Source = bild;
