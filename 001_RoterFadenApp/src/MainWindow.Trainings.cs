@@ -95,7 +95,9 @@ public partial class MainWindow
         if (!NeuesTrainingErlaubt()) return;
         var faden = new Faden { Titel = FreierTitel(Sprache.T("Neues Training")) };
         faden.Hinzufuegen(Sprache.T("Neuer Punkt"), null);
-        _ablage.Speichern(faden);
+        try { _ablage.Speichern(faden); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        { Melden(Sprache.T("Nicht gespeichert: {0}", ex.Message)); return; }
         TrainingsLaden(faden.Titel);
         FeldTitel.Focus();
         FeldTitel.SelectAll();
@@ -265,11 +267,13 @@ public partial class MainWindow
         return y < hoehe / 4 ? Ablegen.Davor : y > hoehe * 3 / 4 ? Ablegen.Danach : Ablegen.Hinein;
     }
 
+    /// <summary>Tunnelt vor den Textfeldern der Zeilen, die sonst alles Gezogene für sich nähmen.</summary>
     void PunktListe_DragOver(object sender, DragEventArgs e)
     {
         MarkeWeg();
         var zeile = ZeileAn(e.OriginalSource as DependencyObject);
         var bilder = GezogeneBilder(e) is not null;
+        if (!bilder && !e.Data.GetDataPresent(Zugformat)) return;
         var geht = !Vortrag && (bilder ? zeile is not null : Gezogener(e) is not null);
         e.Effects = !geht ? DragDropEffects.None : bilder ? DragDropEffects.Copy : DragDropEffects.Move;
         if (geht && zeile is not null)
