@@ -69,7 +69,8 @@ public partial class MainWindow
         FeldTitel.IsReadOnly = Vortrag;
         PunktKnoepfe.IsEnabled = !Vortrag;
         Zeigen();
-        if (Vortrag) Vorfuehren(_gewaehlt ?? _faden!.Naechster());
+        // The talk opens on the training's title; the first Weiter starts the clock and shows the first open point.
+        if (Vortrag) Vorfuehren(null);
     }
 
     /// <summary>Zeigt den Punkt im Präsentationsfenster und in der Steuerleiste.</summary>
@@ -92,7 +93,7 @@ public partial class MainWindow
         Speichern();
         Zeigen();
         if (naechster is not null) Waehlen(naechster);
-        else Vorfuehren(null);
+        Vorfuehren(naechster);
     }
 
     void Takt()
