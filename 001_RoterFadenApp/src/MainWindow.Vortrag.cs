@@ -34,9 +34,13 @@ public partial class MainWindow
     void Vortrag_Changed(object sender, RoutedEventArgs e)
     {
         if (Vortrag && _faden is null) { VortragKnopf.IsChecked = false; Melden(Sprache.T("Erst ein Training wählen.")); return; }
+        if (Vortrag && FeldTitel.IsKeyboardFocusWithin) TitelUebernehmen();
+        FeldTitel.IsReadOnly = Vortrag;
+        PunktKnoepfe.IsEnabled = !Vortrag;
+        // Rebuilt before the talk windows exist, so reselecting the chosen row shows nothing yet.
+        Zeigen();
         if (Vortrag)
         {
-            if (FeldTitel.IsKeyboardFocusWithin) TitelUebernehmen();
             Speichern();
             _praes = new Praesentation();
             _praesFenster = new Praesentationsfenster(this);
@@ -53,6 +57,8 @@ public partial class MainWindow
                 VortragKnopf.IsChecked = false;
             };
             _steuer.Show();
+            // The talk opens on the training's title; the first Weiter starts the clock and shows the first open point.
+            Vorfuehren(null);
             _takt.Start();
             Melden(Sprache.T("Vortrag — Leertaste hakt den Punkt ab und geht weiter."));
         }
@@ -66,11 +72,6 @@ public partial class MainWindow
             steuer?.Close();
             Melden(Sprache.T("Vortrag beendet."));
         }
-        FeldTitel.IsReadOnly = Vortrag;
-        PunktKnoepfe.IsEnabled = !Vortrag;
-        Zeigen();
-        // The talk opens on the training's title; the first Weiter starts the clock and shows the first open point.
-        if (Vortrag) Vorfuehren(null);
     }
 
     /// <summary>Zeigt den Punkt im Präsentationsfenster und in der Steuerleiste.</summary>
@@ -90,10 +91,11 @@ public partial class MainWindow
         _uhr.BeimErstenWeiter();
         if (_praes.Punkt is { } gezeigt) _faden.Abhaken(gezeigt, true);
         var naechster = _faden.Naechster();
+        // Chosen before the rebuild, so Zeigen selects it and the selection shows it once.
+        if (naechster is not null) _gewaehlt = naechster;
         Speichern();
         Zeigen();
-        if (naechster is not null) Waehlen(naechster);
-        Vorfuehren(naechster);
+        if (naechster is null) Vorfuehren(null);
     }
 
     void Takt()
