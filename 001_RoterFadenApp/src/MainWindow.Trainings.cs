@@ -72,6 +72,8 @@ public partial class MainWindow
 
     void Oeffnen(Faden? faden)
     {
+        // A talk on another training starts with a clock that has not run yet.
+        if (faden?.Titel != _faden?.Titel) _uhr.Zuruecksetzen();
         _faden = faden;
         _gewaehlt = null;
         _wirdGesetzt = true;

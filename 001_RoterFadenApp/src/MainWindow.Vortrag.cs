@@ -37,6 +37,9 @@ public partial class MainWindow
         if (Vortrag && FeldTitel.IsKeyboardFocusWithin) TitelUebernehmen();
         FeldTitel.IsReadOnly = Vortrag;
         PunktKnoepfe.IsEnabled = !Vortrag;
+        TrainingListe.IsEnabled = TrainingNeuKnopf.IsEnabled = ImportierenKnopf.IsEnabled = !Vortrag;
+        // With the focus in the outline, Zeigen puts it on the chosen row, where Space ticks.
+        if (Vortrag) PunktListe.Focus();
         // Rebuilt before the talk windows exist, so reselecting the chosen row shows nothing yet.
         Zeigen();
         if (Vortrag)

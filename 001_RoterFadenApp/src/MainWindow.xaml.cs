@@ -68,7 +68,7 @@ public partial class MainWindow : Window
 
     void PunktNeu_Click(object sender, RoutedEventArgs e)
     {
-        if (_faden is null) return;
+        if (_faden is null || Vortrag) return;
         var punkt = _faden.Hinzufuegen(Sprache.T("Neuer Punkt"), _gewaehlt);
         Speichern(); Zeigen(); ZumSchreiben(punkt);
         Melden(Sprache.T("Punkt angelegt — Text eintippen, Tab rückt ein."));
@@ -322,6 +322,7 @@ public partial class MainWindow : Window
 
     public void PaketEinspielen(string datei)
     {
+        if (Vortrag) { Melden(Sprache.T("«{0}» ist nicht eingespielt — erst den Vortrag beenden.", Path.GetFileName(datei))); return; }
         try
         {
             if (FeldTitel.IsKeyboardFocusWithin) TitelUebernehmen();    // der Titel wird gerade getippt
