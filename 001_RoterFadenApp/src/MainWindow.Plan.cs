@@ -15,7 +15,8 @@ public partial class MainWindow
 {
     static Button Knopf(string text, RoutedEventHandler klick, bool haupt, string? tooltip)
     {
-        var knopf = new Button { Content = text, ToolTip = tooltip, Padding = new Thickness(10, 4, 10, 4) };
+        // Not focusable, so a click does not first take focus from a field and rebuild the panel under it.
+        var knopf = new Button { Content = text, ToolTip = tooltip, Padding = new Thickness(10, 4, 10, 4), Focusable = false };
         if (haupt) knopf.Style = (Style)Application.Current.FindResource("Hauptknopf");
         knopf.Click += klick;
         return knopf;
@@ -179,7 +180,7 @@ public partial class MainWindow
             termin.Beginn = tag.Date + termin.Beginn.TimeOfDay;
             TerminGeaendert(formularNeu: true);
         };
-        var beginn = Feld(termin.Beginn.ToString("t", Kultur), 70, text =>
+        var beginn = Feld(termin.Beginn.ToString("HH:mm", Kultur), 70, text =>
         {
             if (!TimeSpan.TryParse(text, Kultur, out var uhrzeit) || uhrzeit < TimeSpan.Zero || uhrzeit.TotalDays >= 1) return false;
             termin.Beginn = termin.Beginn.Date + uhrzeit;
@@ -200,7 +201,7 @@ public partial class MainWindow
         foreach (var l in _listen)
         {
             var wahl = Uebersetzer.OhneUebersetzung(new CheckBox { Content = $"{l.Name} ({l.Eintraege.Count})", IsChecked = termin.Listen.Contains(l.Kennung),
-                Foreground = Pinsel("TextBrush"), Margin = new Thickness(0, 2, 0, 2) });
+                Focusable = false, Foreground = Pinsel("TextBrush"), Margin = new Thickness(0, 2, 0, 2) });
             wahl.Click += (_, _) =>
             {
                 termin.Listen.Remove(l.Kennung);
@@ -239,16 +240,14 @@ public partial class MainWindow
         blatt.Children.Add(Kopf(Sprache.T("Link zur Besprechung")));
         blatt.Children.Add(Feld(termin.Link, double.NaN, t => { termin.Link = t.Trim(); return true; }));
 
-        var teams = Knopf(Sprache.T("In Teams öffnen"), (_, _) => InTeamsOeffnen(termin), true, null);
-        var mail = Knopf(Sprache.T("Per Mail"), (_, _) => PerMail(termin), false, null);
-        var alles = Knopf(Sprache.T("Alles kopieren"), (_, _) => Kopieren(Terminkopie.Alles(termin, termin.Empfaenger(_listen))), false,
+        var teams = Knopf(Sprache.T("In Teams öffnen"), (_, _) => InTeamsOeffnen(Gefuellt(termin)), true, null);
+        var mail = Knopf(Sprache.T("Per Mail"), (_, _) => PerMail(Gefuellt(termin)), false, null);
+        var alles = Knopf(Sprache.T("Alles kopieren"), (_, _) => Kopieren(Terminkopie.Alles(Gefuellt(termin), termin.Empfaenger(_listen))), false,
             Sprache.T("Titel, Zeit, Text und Empfänger in die Zwischenablage"));
         var teilnehmer = Knopf(Sprache.T("Empfänger kopieren"), (_, _) => Kopieren(Terminkopie.Teilnehmer(termin.Empfaenger(_listen))), false, null);
         var knoepfe = new WrapPanel { Margin = new Thickness(0, 14, 0, 0) };
         foreach (var k in new[] { teams, mail, alles, teilnehmer })
         {
-            // Not focusable, so a click does not first take focus from a field and rebuild the form under it.
-            k.Focusable = false;
             k.Margin = new Thickness(0, 0, 6, 6);
             knoepfe.Children.Add(k);
         }
@@ -291,6 +290,13 @@ public partial class MainWindow
         try { _planablage.VorlagenSpeichern(_vorlagen); }
         catch (Exception ex) { Melden(Sprache.T("Vorlagen nicht gespeichert: {0}", ex.Message)); }
         TerminGeaendert();
+    }
+
+    /// <summary>Titel und Text, wie die Vorlage sie jetzt füllt; von Hand geschriebene bleiben.</summary>
+    Termin Gefuellt(Termin termin)
+    {
+        if (!termin.VonHand) AusVorlage(termin);
+        return termin;
     }
 
     void InTeamsOeffnen(Termin termin)

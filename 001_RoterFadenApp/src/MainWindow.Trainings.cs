@@ -115,28 +115,48 @@ public partial class MainWindow
         e.Handled = true;
     }
 
-    /// <summary>Benennt das offene Training nach dem Titelfeld um, samt Bilderordner.</summary>
+    /// <summary>Benennt das offene Training nach dem Titelfeld um, samt Bilderordner und den Terminen, die es nennen.</summary>
     void TitelUebernehmen()
     {
         if (_faden is null || _wirdGesetzt) return;
         var titel = FeldTitel.Text.Trim();
         if (titel == _faden.Titel) return;
         var alt = _faden.Titel;
-        if (titel.Length == 0 || _trainings.Any(f => f != _faden && string.Equals(f.Titel, titel, StringComparison.CurrentCultureIgnoreCase)))
+        var fehler = titel.Length == 0 ? Sprache.T("Ein Training braucht einen Titel.")
+            : _trainings.Any(f => f != _faden && string.Equals(f.Titel, titel, StringComparison.CurrentCultureIgnoreCase)) ? Sprache.T("«{0}» gibt es schon.", titel)
+            : null;
+        try
         {
-            Melden(titel.Length == 0 ? Sprache.T("Ein Training braucht einen Titel.") : Sprache.T("«{0}» gibt es schon.", titel));
+            if (fehler is null && !_ablage.Umbenennen(_faden, titel)) fehler = Sprache.T("«{0}» gibt es schon.", titel);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        { fehler = Sprache.T("Umbenennen nicht möglich: {0}", ex.Message); }
+        if (fehler is not null)
+        {
+            Melden(fehler);
             _wirdGesetzt = true;
             FeldTitel.Text = alt;
             _wirdGesetzt = false;
             return;
         }
-        try
+        // Only the renamed entry moves to its place; the others stay, so a click on one of them that ended the edit still counts.
+        var eintrag = TrainingListe.Items.OfType<ListBoxItem>().First(i => i.Tag == _faden);
+        var gewaehlt = TrainingListe.SelectedItem;
+        _wirdGesetzt = true;
+        TrainingListe.Items.Remove(eintrag);
+        eintrag.Content = titel;
+        _trainings = _trainings.OrderBy(f => f.Titel, StringComparer.CurrentCultureIgnoreCase).ToList();
+        TrainingListe.Items.Insert(_trainings.IndexOf(_faden), eintrag);
+        TrainingListe.SelectedItem = gewaehlt;
+        _wirdGesetzt = false;
+        PlanLaden();
+        var termine = _termine.Where(t => t.Training == alt).ToList();
+        foreach (var termin in termine)
         {
-            if (!_ablage.Umbenennen(_faden, titel)) { Melden(Sprache.T("«{0}» gibt es schon.", titel)); return; }
+            termin.Training = titel;
+            if (!termin.VonHand) AusVorlage(termin);
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-        { Melden(Sprache.T("Umbenennen nicht möglich: {0}", ex.Message)); return; }
-        TrainingsLaden(titel);
+        if (termine.Count > 0) TermineSpeichern();
         Melden(Sprache.T("«{0}» heisst jetzt «{1}».", alt, titel));
     }
 

@@ -27,7 +27,7 @@ public partial class MainWindow
         dock.Children.Add(neu);
 
         var unten = new StackPanel { Margin = new Thickness(0, 10, 0, 0) };
-        var vergangene = new CheckBox { Content = Sprache.T("Vergangene"), IsChecked = _vergangene,
+        var vergangene = new CheckBox { Content = Sprache.T("Vergangene"), IsChecked = _vergangene, Focusable = false,
             Margin = new Thickness(0, 0, 0, 8), Foreground = Pinsel("TextBrush") };
         vergangene.Click += (_, _) => { _vergangene = vergangene.IsChecked == true; TermineZeigen(); };
         unten.Children.Add(vergangene);

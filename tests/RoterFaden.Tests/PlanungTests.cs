@@ -19,6 +19,10 @@ public class PlanungTests
         Assert.Equal(["Nur Name"], ergebnis.OhneAdresse);
         Assert.Equal("Schulung Mai", ergebnis.Betreff);
 
+        var outlook = Adressleser.Lesen("An: Muster, Hans <hans.muster@firma.de>; Meier, Eva <eva.meier@firma.de>, Max <max@firma.de>, a@x.de, b@y.de");
+        Assert.Equal(["Hans Muster", "Eva Meier", "Max", "", ""], outlook.Gefunden.Select(e => e.Name));
+        Assert.Empty(outlook.OhneAdresse);
+
         var liste = new Empfaengerliste { Name = "Team" };
         Assert.Equal(2, liste.Aufnehmen(ergebnis.Gefunden));
         Assert.Equal(1, liste.Aufnehmen(Adressleser.Lesen("Max Moritz\t<mailto:max@firma.de>\tFirma AG\nHANS.MUSTER@firma.de").Gefunden));

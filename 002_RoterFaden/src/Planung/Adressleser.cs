@@ -148,7 +148,8 @@ public static partial class Adressleser
 		gefunden.Add(new Empfaenger { Name = NameOrdnen(name), Mail = mail, Firma = firma });
 	}
 
-	/// <summary>Zerlegt eine Zeile an Kommata und Semikola, ohne die in Anführungszeichen oder Klammern stehenden.</summary>
+	/// <summary>Zerlegt eine Zeile an Kommata und Semikola, ohne die in Anführungszeichen oder Klammern stehenden
+	/// und ohne das Komma in "Name, Vorname &lt;adresse>".</summary>
 	private static IEnumerable<string> Stuecke(string zeile)
 	{
 		var anfang = 0;
@@ -166,6 +167,8 @@ public static partial class Adressleser
 
 			if ((c == ';' || c == ',') && !inAnfuehrung && !inKlammer)
 			{
+				// In "Name, Vorname <adresse>" the comma belongs to the name: no address before it, the bracket after it.
+				if (c == ',' && !zeile[anfang..i].Contains('@') && zeile[(i + 1)..].Split(';', ',')[0].Contains('<')) continue;
 				// Empty pieces between adjacent separators are never returned.
 				if (i > anfang) yield return zeile[anfang..i];
 				anfang = i + 1;
