@@ -149,6 +149,8 @@ public partial class MainWindow
         TrainingListe.Items.Insert(_trainings.IndexOf(_faden), eintrag);
         TrainingListe.SelectedItem = gewaehlt;
         _wirdGesetzt = false;
+        // Reported first, so a failure to read or save the appointments stays on the status line.
+        Melden(Sprache.T("«{0}» heisst jetzt «{1}».", alt, titel));
         PlanLaden();
         var termine = _termine.Where(t => t.Training == alt).ToList();
         foreach (var termin in termine)
@@ -157,7 +159,6 @@ public partial class MainWindow
             if (!termin.VonHand) AusVorlage(termin);
         }
         if (termine.Count > 0) TermineSpeichern();
-        Melden(Sprache.T("«{0}» heisst jetzt «{1}».", alt, titel));
     }
 
     // ━━━ Die Gliederung ━━━━━━━━━━━━━━━━━━━━━━━━━━━━━━━━━━━━━━━━━━━━━━━━━━
