@@ -156,7 +156,7 @@ public partial class MainWindow
         foreach (var termin in termine)
         {
             termin.Training = titel;
-            if (!termin.VonHand) AusVorlage(termin);
+            Gefuellt(termin);
         }
         if (termine.Count > 0) TermineSpeichern();
     }
