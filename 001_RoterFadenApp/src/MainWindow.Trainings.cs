@@ -122,12 +122,12 @@ public partial class MainWindow
         var titel = FeldTitel.Text.Trim();
         if (titel == _faden.Titel) return;
         var alt = _faden.Titel;
-        var fehler = titel.Length == 0 ? Sprache.T("Ein Training braucht einen Titel.")
-            : _trainings.Any(f => f != _faden && string.Equals(f.Titel, titel, StringComparison.CurrentCultureIgnoreCase)) ? Sprache.T("«{0}» gibt es schon.", titel)
-            : null;
+        var fehler = titel.Length == 0 ? Sprache.T("Ein Training braucht einen Titel.") : null;
         try
         {
-            if (fehler is null && !_ablage.Umbenennen(_faden, titel)) fehler = Sprache.T("«{0}» gibt es schon.", titel);
+            if (fehler is null && (_trainings.Any(f => f != _faden && string.Equals(f.Titel, titel, StringComparison.CurrentCultureIgnoreCase))
+                    || !_ablage.Umbenennen(_faden, titel)))
+                fehler = Sprache.T("«{0}» gibt es schon.", titel);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         { fehler = Sprache.T("Umbenennen nicht möglich: {0}", ex.Message); }
