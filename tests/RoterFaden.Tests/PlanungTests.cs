@@ -19,7 +19,7 @@ public class PlanungTests
         Assert.Equal(["Nur Name"], ergebnis.OhneAdresse);
         Assert.Equal("Schulung Mai", ergebnis.Betreff);
 
-        var outlook = Adressleser.Lesen("An: Muster, Hans <hans.muster@firma.de>; Meier, Eva <eva.meier@firma.de>, Max <max@firma.de>, a@x.de, b@y.de");
+        var outlook = Adressleser.Lesen("An: Muster, Hans <hans.muster@firma.de>; 'Meier, Eva' <eva.meier@firma.de>, Max <max@firma.de>, a@x.de, b@y.de");
         Assert.Equal(["Hans Muster", "Eva Meier", "Max", "", ""], outlook.Gefunden.Select(e => e.Name));
         Assert.Empty(outlook.OhneAdresse);
 

@@ -108,7 +108,7 @@ public static partial class Adressleser
 			var m = NameUndMailRegex().Match(stueck);
 			if (m.Success)
 			{
-				name = m.Groups["name"].Value.Trim().Trim('\"');
+				name = m.Groups["name"].Value.Trim().Trim('\"', '\'');
 				mail = m.Groups["mail"].Value;
 			}
 			else
