@@ -28,7 +28,7 @@ public class SpracheTests
         var wurzel = new DirectoryInfo(AppContext.BaseDirectory);
         while (!File.Exists(Path.Combine(wurzel.FullName, "RoterFaden.slnx"))) wurzel = wurzel.Parent!;
         var tabelle = JsonSerializer.Deserialize<Dictionary<string, string>>(
-            File.ReadAllText(Path.Combine(wurzel.FullName, "002_RoterFaden", "src", "Sprachen", "englisch.json")))!;
+            File.ReadAllText(Path.Combine(wurzel.FullName, "RoterFaden", "src", "Sprachen", "englisch.json")))!;
         IEnumerable<string> Texte(string muster, string ausdruck) => wurzel.EnumerateFiles(muster, SearchOption.AllDirectories)
             .Where(f => !f.FullName.Contains("Tests") && !f.FullName.Contains($"{Path.DirectorySeparatorChar}obj{Path.DirectorySeparatorChar}"))
             .SelectMany(f => Regex.Matches(File.ReadAllText(f.FullName), ausdruck).Select(m => m.Groups[1].Value));
