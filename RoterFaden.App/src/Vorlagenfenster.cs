@@ -1,4 +1,6 @@
 using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Media;
 using RoterFaden.Gliederung;
 using RoterFaden.Planung;
@@ -8,50 +10,50 @@ using WpfBrushes = System.Windows.Media.Brushes;
 namespace RoterFaden.App;
 
 /// <summary>Die Terminvorlagen bearbeiten.</summary>
-public sealed class Vorlagenfenster : System.Windows.Window
+public sealed class Vorlagenfenster : Window
 {
     private readonly Termin _beispiel;
     private readonly Faden _faden;
     private readonly int _anzahl;
 
-    private readonly System.Windows.Controls.ListBox _liste;
-    private readonly System.Windows.Controls.TextBox _name;
-    private readonly System.Windows.Controls.CheckBox _vorgabe;
-    private readonly System.Windows.Controls.TextBox _titel;
-    private readonly System.Windows.Controls.TextBox _text;
-    private readonly System.Windows.Controls.TextBlock _vorschauTitel, _vorschauText, _warnung;
+    private readonly ListBox _liste;
+    private readonly TextBox _name;
+    private readonly CheckBox _vorgabe;
+    private readonly TextBox _titel;
+    private readonly TextBox _text;
+    private readonly TextBlock _vorschauTitel, _vorschauText, _warnung;
     private Terminvorlage? _gewaehlt;
-    private System.Windows.Controls.TextBox _zuletzt;
+    private TextBox _zuletzt;
     private bool _setzt;
 
-    public System.Collections.Generic.List<Terminvorlage> Vorlagen { get; }
+    public List<Terminvorlage> Vorlagen { get; }
 
-    public Vorlagenfenster(System.Collections.Generic.List<Terminvorlage> vorlagen,
+    public Vorlagenfenster(List<Terminvorlage> vorlagen,
                            Termin beispiel, Faden faden, int anzahl)
     {
-        _liste = new System.Windows.Controls.ListBox
+        _liste = new ListBox
         {
             Background = WpfBrushes.Transparent,
-            BorderThickness = new System.Windows.Thickness(0)
+            BorderThickness = new Thickness(0)
         };
-        _name = new System.Windows.Controls.TextBox { FontSize = 14, ToolTip = Sprache.T("Name der Vorlage") };
-        _vorgabe = new System.Windows.Controls.CheckBox
+        _name = new TextBox { FontSize = 14, ToolTip = Sprache.T("Name der Vorlage") };
+        _vorgabe = new CheckBox
         {
             Content = Sprache.T("Vorgabe"),
-            Margin = new System.Windows.Thickness(12, 0, 0, 0), VerticalAlignment = System.Windows.VerticalAlignment.Center,
+            Margin = new Thickness(12, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center,
             ToolTip = Sprache.T("Neue Termine bekommen diese Vorlage")
         };
-        _titel = new System.Windows.Controls.TextBox();
-        _text = new System.Windows.Controls.TextBox
+        _titel = new TextBox();
+        _text = new TextBox
         {
-            AcceptsReturn = true, TextWrapping = System.Windows.TextWrapping.Wrap,
-            VerticalScrollBarVisibility = System.Windows.Controls.ScrollBarVisibility.Auto, VerticalContentAlignment = System.Windows.VerticalAlignment.Top
+            AcceptsReturn = true, TextWrapping = TextWrapping.Wrap,
+            VerticalScrollBarVisibility = ScrollBarVisibility.Auto, VerticalContentAlignment = VerticalAlignment.Top
         };
-        _vorschauTitel = Uebersetzer.OhneUebersetzung(new System.Windows.Controls.TextBlock
-            { FontWeight = System.Windows.FontWeights.SemiBold, TextWrapping = System.Windows.TextWrapping.Wrap, Margin = new System.Windows.Thickness(0, 0, 0, 8) });
-        _vorschauText = Uebersetzer.OhneUebersetzung(new System.Windows.Controls.TextBlock { TextWrapping = System.Windows.TextWrapping.Wrap });
-        _warnung = new System.Windows.Controls.TextBlock { TextWrapping = System.Windows.TextWrapping.Wrap, Margin = new System.Windows.Thickness(0, 8, 0, 0) };
-        var anwendung = System.Windows.Application.Current;
+        _vorschauTitel = Uebersetzer.OhneUebersetzung(new TextBlock
+            { FontWeight = FontWeights.SemiBold, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 8) });
+        _vorschauText = Uebersetzer.OhneUebersetzung(new TextBlock { TextWrapping = TextWrapping.Wrap });
+        _warnung = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 8, 0, 0) };
+        var anwendung = Application.Current;
         // The window edits copies of the passed templates, so changes reach the caller only
         // through Vorlagen and never through the objects it handed in.
         Vorlagen = vorlagen.Select(v => new Terminvorlage { Kennung = v.Kennung, Name = v.Name, Titel = v.Titel, Text = v.Text, Vorgabe = v.Vorgabe }).ToList();
@@ -61,79 +63,79 @@ public sealed class Vorlagenfenster : System.Windows.Window
 
         Title = Sprache.T("Vorlagen");
         Width = 1180; Height = 700; MinWidth = 900; MinHeight = 480;
-        WindowStartupLocation = System.Windows.WindowStartupLocation.CenterOwner;
+        WindowStartupLocation = WindowStartupLocation.CenterOwner;
         Background = (Brush)anwendung.FindResource("BgBrush");
         Foreground = (Brush)anwendung.FindResource("TextBrush");
         _vorgabe.Foreground = (Brush)anwendung.FindResource("TextBrush");
         _warnung.Foreground = (Brush)anwendung.FindResource("WarnBrush");
 
         // Liste links mit NEU, KOPIEREN und LÖSCHEN.
-        var liste = new System.Windows.Controls.DockPanel { Width = 220, Margin = new System.Windows.Thickness(0, 0, 14, 0) };
-        var neu = new System.Windows.Controls.Button { Content = Sprache.T("+ Vorlage"), Style = (System.Windows.Style)anwendung.FindResource("Hauptknopf"), Margin = new System.Windows.Thickness(0, 0, 0, 10) };
+        var liste = new DockPanel { Width = 220, Margin = new Thickness(0, 0, 14, 0) };
+        var neu = new Button { Content = Sprache.T("+ Vorlage"), Style = (Style)anwendung.FindResource("Hauptknopf"), Margin = new Thickness(0, 0, 0, 10) };
         neu.Click += (_, _) => Hinzufuegen(Terminvorlage.Neu());
-        System.Windows.Controls.DockPanel.SetDock(neu, System.Windows.Controls.Dock.Top);
+        DockPanel.SetDock(neu, Dock.Top);
         liste.Children.Add(neu);
 
-        var knoepfe = new System.Windows.Controls.Grid { Margin = new System.Windows.Thickness(0, 10, 0, 0) };
-        knoepfe.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition());
-        knoepfe.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition());
-        var kopieren = new System.Windows.Controls.Button { Content = Sprache.T("Kopieren"), Margin = new System.Windows.Thickness(0, 0, 3, 0) };
+        var knoepfe = new Grid { Margin = new Thickness(0, 10, 0, 0) };
+        knoepfe.ColumnDefinitions.Add(new ColumnDefinition());
+        knoepfe.ColumnDefinitions.Add(new ColumnDefinition());
+        var kopieren = new Button { Content = Sprache.T("Kopieren"), Margin = new Thickness(0, 0, 3, 0) };
         kopieren.Click += (_, _) => { if (_gewaehlt != null) Hinzufuegen(_gewaehlt.Kopie()); };
-        var loeschen = new System.Windows.Controls.Button { Content = Sprache.T("Löschen"), Margin = new System.Windows.Thickness(3, 0, 0, 0) };
+        var loeschen = new Button { Content = Sprache.T("Löschen"), Margin = new Thickness(3, 0, 0, 0) };
         loeschen.Click += (_, _) => Loeschen();
-        System.Windows.Controls.Grid.SetColumn(loeschen, 1);
+        Grid.SetColumn(loeschen, 1);
         knoepfe.Children.Add(kopieren); knoepfe.Children.Add(loeschen);
-        System.Windows.Controls.DockPanel.SetDock(knoepfe, System.Windows.Controls.Dock.Bottom);
+        DockPanel.SetDock(knoepfe, Dock.Bottom);
         liste.Children.Add(knoepfe);
         _liste.SelectionChanged += (_, _) => { if (!_setzt && _liste.SelectedItem is Terminvorlage v) Waehlen(v); };
         liste.Children.Add(_liste);
 
         // Entwurf in der Mitte.
-        var entwurf = new System.Windows.Controls.DockPanel { Margin = new System.Windows.Thickness(0, 0, 14, 0) };
-        var namenzeile = new System.Windows.Controls.DockPanel { Margin = new System.Windows.Thickness(0, 0, 0, 10) };
-        System.Windows.Controls.DockPanel.SetDock(_vorgabe, System.Windows.Controls.Dock.Right);
+        var entwurf = new DockPanel { Margin = new Thickness(0, 0, 14, 0) };
+        var namenzeile = new DockPanel { Margin = new Thickness(0, 0, 0, 10) };
+        DockPanel.SetDock(_vorgabe, Dock.Right);
         namenzeile.Children.Add(_vorgabe);
         namenzeile.Children.Add(_name);
-        System.Windows.Controls.DockPanel.SetDock(namenzeile, System.Windows.Controls.Dock.Top);
+        DockPanel.SetDock(namenzeile, Dock.Top);
         entwurf.Children.Add(namenzeile);
         var titelKopf = Klein(Sprache.T("Titel"));
-        System.Windows.Controls.DockPanel.SetDock(titelKopf, System.Windows.Controls.Dock.Top);
+        DockPanel.SetDock(titelKopf, Dock.Top);
         entwurf.Children.Add(titelKopf);
-        _titel.Margin = new System.Windows.Thickness(0, 2, 0, 10);
-        System.Windows.Controls.DockPanel.SetDock(_titel, System.Windows.Controls.Dock.Top);
+        _titel.Margin = new Thickness(0, 2, 0, 10);
+        DockPanel.SetDock(_titel, Dock.Top);
         entwurf.Children.Add(_titel);
-        var platzhalterKnoepfe = new System.Windows.Controls.WrapPanel { Margin = new System.Windows.Thickness(0, 10, 0, 0) };
+        var platzhalterKnoepfe = new WrapPanel { Margin = new Thickness(0, 10, 0, 0) };
         foreach (var (name, erklaerung) in Platzhalter.Alle)
         {
             // A button that can't take focus leaves focus and caret in the last edited box, so
             // Einfuegen inserts where the user was typing.
-            var knopf = new System.Windows.Controls.Button { Content = name, Padding = new System.Windows.Thickness(8, 2, 8, 2), Margin = new System.Windows.Thickness(0, 0, 6, 6), ToolTip = erklaerung, Focusable = false };
+            var knopf = new Button { Content = name, Padding = new Thickness(8, 2, 8, 2), Margin = new Thickness(0, 0, 6, 6), ToolTip = erklaerung, Focusable = false };
             knopf.Click += (_, _) => Einfuegen(name);
             platzhalterKnoepfe.Children.Add(knopf);
         }
-        System.Windows.Controls.DockPanel.SetDock(platzhalterKnoepfe, System.Windows.Controls.Dock.Bottom);
+        DockPanel.SetDock(platzhalterKnoepfe, Dock.Bottom);
         entwurf.Children.Add(platzhalterKnoepfe);
         var textKopf = Klein(Sprache.T("Text"));
-        System.Windows.Controls.DockPanel.SetDock(textKopf, System.Windows.Controls.Dock.Top);
+        DockPanel.SetDock(textKopf, Dock.Top);
         entwurf.Children.Add(textKopf);
-        _text.Margin = new System.Windows.Thickness(0, 2, 0, 0);
+        _text.Margin = new Thickness(0, 2, 0, 0);
         entwurf.Children.Add(_text);
 
         // Vorschau rechts.
-        var vorschau = new System.Windows.Controls.DockPanel { Width = 380 };
+        var vorschau = new DockPanel { Width = 380 };
         var kopf = Klein(Sprache.T("Vorschau · {0}", Sprache.Zeit(_beispiel.Beginn, "dd.MM.yyyy HH:mm", "MMM d, yyyy HH:mm")));
-        System.Windows.Controls.DockPanel.SetDock(kopf, System.Windows.Controls.Dock.Top);
+        DockPanel.SetDock(kopf, Dock.Top);
         vorschau.Children.Add(kopf);
-        var blatt = new System.Windows.Controls.StackPanel();
+        var blatt = new StackPanel();
         blatt.Children.Add(_vorschauTitel);
         blatt.Children.Add(_vorschauText);
         blatt.Children.Add(_warnung);
-        vorschau.Children.Add(new System.Windows.Controls.Border
+        vorschau.Children.Add(new Border
         {
-            Background = (System.Windows.Media.Brush)anwendung.FindResource("TileBrush"),
-            CornerRadius = new System.Windows.CornerRadius(8), Padding = new System.Windows.Thickness(12),
-            Margin = new System.Windows.Thickness(0, 2, 0, 0),
-            Child = new System.Windows.Controls.ScrollViewer { VerticalScrollBarVisibility = System.Windows.Controls.ScrollBarVisibility.Auto, Content = blatt }
+            Background = (Brush)anwendung.FindResource("TileBrush"),
+            CornerRadius = new CornerRadius(8), Padding = new Thickness(12),
+            Margin = new Thickness(0, 2, 0, 0),
+            Child = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = blatt }
         });
 
         // Jeder Tastendruck aktualisiert die Anzeige sofort.
@@ -164,17 +166,17 @@ public sealed class Vorlagenfenster : System.Windows.Window
 
         // A DockPanel gives its last child the remaining space. So entwurf comes last and fills
         // the middle between the fixed-width list and preview.
-        Content = new System.Windows.Controls.DockPanel
+        Content = new DockPanel
         {
-            Margin = new System.Windows.Thickness(16),
+            Margin = new Thickness(16),
             Children = { liste, vorschau, entwurf }
         };
-        System.Windows.Controls.DockPanel.SetDock(liste, System.Windows.Controls.Dock.Left);
-        System.Windows.Controls.DockPanel.SetDock(vorschau, System.Windows.Controls.Dock.Right);
+        DockPanel.SetDock(liste, Dock.Left);
+        DockPanel.SetDock(vorschau, Dock.Right);
     }
 
-    private static System.Windows.Controls.TextBlock Klein(string text) =>
-        new() { Text = text, Foreground = (Brush)System.Windows.Application.Current.FindResource("MutedBrush"), FontSize = 11 };
+    private static TextBlock Klein(string text) =>
+        new() { Text = text, Foreground = (Brush)Application.Current.FindResource("MutedBrush"), FontSize = 11 };
 
     private void Waehlen(Terminvorlage? v)
     {
@@ -190,7 +192,7 @@ public sealed class Vorlagenfenster : System.Windows.Window
             _titel.Text = v?.Titel ?? string.Empty;
             _text.Text = v?.Text ?? string.Empty;
             _vorgabe.IsChecked = v?.Vorgabe == true;
-            foreach (System.Windows.UIElement element in new System.Windows.UIElement[] { _name, _titel, _text, _vorgabe })
+            foreach (var element in new UIElement[] { _name, _titel, _text, _vorgabe })
                 element.IsEnabled = v != null;
         }
         finally { _setzt = false; }
