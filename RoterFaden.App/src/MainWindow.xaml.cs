@@ -16,8 +16,6 @@ using RoterFaden.Gliederung;
 using RoterFaden.Lizenzierung;
 using RoterFaden.Planung;
 using RoterFaden.Sprachen;
-using Faden = RoterFaden.Gliederung.Faden;
-using Uhr = RoterFaden.Gliederung.Vortragsuhr;
 
 namespace RoterFaden.App;
 
@@ -48,9 +46,9 @@ public partial class MainWindow : Window
     /// <summary>
     /// Ticks every 100 ms.
     /// </summary>
-    System.Windows.Threading.DispatcherTimer _takt = new()
+    DispatcherTimer _takt = new()
     {
-        Interval = System.TimeSpan.FromMilliseconds(100),
+        Interval = TimeSpan.FromMilliseconds(100),
     };
 
     Faden? _faden;                      // das geöffnete Training
@@ -63,8 +61,8 @@ public partial class MainWindow : Window
     Border? _markiert;
     const string Zugformat = "RoterFaden.Punkt";
 
-    public System.Windows.Input.ICommand NeuerPunktBefehl => new Tastenbefehl(() => PunktNeu_Click(this, new RoutedEventArgs()));
-    public System.Windows.Input.ICommand SpeichernBefehl => new Tastenbefehl(() => { Speichern(); Melden(Sprache.T("Gesichert.")); });
+    public ICommand NeuerPunktBefehl => new Tastenbefehl(() => PunktNeu_Click(this, new RoutedEventArgs()));
+    public ICommand SpeichernBefehl => new Tastenbefehl(() => { Speichern(); Melden(Sprache.T("Gesichert.")); });
 
     void PunktNeu_Click(object sender, RoutedEventArgs e)
     {
