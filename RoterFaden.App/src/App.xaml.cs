@@ -16,7 +16,7 @@ public partial class App : Application
     protected override void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
-        StartPaket = e.Args.FirstOrDefault(a => a.EndsWith(".roterfaden", StringComparison.OrdinalIgnoreCase)) is { } paket
+        StartPaket = e.Args.FirstOrDefault(a => a.EndsWith(Gliederung.Trainingspaket.Endung, StringComparison.OrdinalIgnoreCase)) is { } paket
             ? Path.GetFullPath(paket) : null;
         _einzig = new Mutex(true, "RoterFaden.Einzig", out var erster);
         if (!erster)

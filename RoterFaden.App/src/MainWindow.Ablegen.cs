@@ -54,7 +54,7 @@ public partial class MainWindow : Window
                 // general one.
                 Melden(_faden.DarfDorthin(ziel, nah.Punkt, wohin)
                     ? Sprache.T("Der Punkt liess sich nicht verschieben.")
-                    : Sprache.T("Dorthin geht es nicht — mehr als {0} Ebenen gibt es nicht, und ein Punkt kann nicht in seinen eigenen Unterpunkt.", 10));
+                    : Sprache.T("Dorthin geht es nicht — mehr als {0} Ebenen gibt es nicht, und ein Punkt kann nicht in seinen eigenen Unterpunkt.", Faden.Ebenen));
                 return;
             }
 

@@ -79,7 +79,7 @@ public partial class MainWindow : Window
         var punkt = _faden.UnterpunktHinzufuegen(Sprache.T("Neuer Unterpunkt"), _gewaehlt);
         // UnterpunktHinzufuegen returns null at the depth limit of 10 levels, the same figure the
         // indent message uses.
-        if (punkt is null) { Melden(Sprache.T("Tiefer als {0} Ebenen geht es nicht — was hier noch hinein soll, gehört wahrscheinlich auf eine eigene Ebene weiter oben.", 10)); return; }
+        if (punkt is null) { Melden(Sprache.T("Tiefer als {0} Ebenen geht es nicht — was hier noch hinein soll, gehört wahrscheinlich auf eine eigene Ebene weiter oben.", Faden.Ebenen)); return; }
         Speichern(); Zeigen(); ZumSchreiben(punkt);
         Melden(Sprache.T("Unterpunkt angelegt."));
     }
@@ -103,7 +103,7 @@ public partial class MainWindow : Window
 
     void Einruecken_Click(object sender, RoutedEventArgs e) => Ordnen(p => _faden!.Einruecken(p),
         Sprache.T("«{0}» eingerückt."),
-        Sprache.T("Der erste Punkt einer Ebene kann nicht einrücken — es fehlt der Punkt darüber, unter den er gehörte. Und tiefer als {0} Ebenen geht es nicht.", 10));
+        Sprache.T("Der erste Punkt einer Ebene kann nicht einrücken — es fehlt der Punkt darüber, unter den er gehörte. Und tiefer als {0} Ebenen geht es nicht.", Faden.Ebenen));
 
     void Ausruecken_Click(object sender, RoutedEventArgs e) => Ordnen(p => _faden!.Ausruecken(p),
         Sprache.T("«{0}» ausgerückt."),
@@ -201,7 +201,7 @@ public partial class MainWindow : Window
     {
         if (_lizenz.DarfNeues(_trainings.Count)) return true;
         // Die Grenzmeldung nennt den Preis.
-        Melden(Sprache.T("Ohne Lizenz gehen {0} Trainings — für weitere braucht es die Lizenz ({1})", 2, Lizenz.Preistext));
+        Melden(Sprache.T("Ohne Lizenz gehen {0} Trainings — für weitere braucht es die Lizenz ({1})", Lizenz.OhneLizenz, Lizenz.Preistext));
         // The count shown is one above the current number, e.g. with 2 trainings the text asks for
         // a 3rd.
         new Lizenzfenster(_lizenz, _trainings.Count,
@@ -258,9 +258,9 @@ public partial class MainWindow : Window
         var dialog = new SaveFileDialog
         {
             Title = Sprache.T("Training exportieren"),
-            FileName = Dateiname(_faden.Titel) + ".roterfaden",
-            Filter = Sprache.T("Roter-Faden-Training (*{0})|*{0}", ".roterfaden"),
-            DefaultExt = ".roterfaden",
+            FileName = Dateiname(_faden.Titel) + Trainingspaket.Endung,
+            Filter = Sprache.T("Roter-Faden-Training (*{0})|*{0}", Trainingspaket.Endung),
+            DefaultExt = Trainingspaket.Endung,
         };
         if (dialog.ShowDialog(this) is not true) return;
         try
@@ -295,7 +295,7 @@ public partial class MainWindow : Window
         var dialog = new OpenFileDialog
         {
             Title = Sprache.T("Training importieren"),
-            Filter = Sprache.T("Roter-Faden-Training (*{0})|*{0}", ".roterfaden"),
+            Filter = Sprache.T("Roter-Faden-Training (*{0})|*{0}", Trainingspaket.Endung),
             Multiselect = true,
         };
         if (dialog.ShowDialog(this) is not true) return;
@@ -316,7 +316,7 @@ public partial class MainWindow : Window
 
     static List<string> Pakete(DragEventArgs e)
         => (e.Data.GetData(DataFormats.FileDrop) as string[])?
-               .Where(d => d.EndsWith(".roterfaden", StringComparison.OrdinalIgnoreCase)).ToList() ?? [];
+               .Where(d => d.EndsWith(Trainingspaket.Endung, StringComparison.OrdinalIgnoreCase)).ToList() ?? [];
 
     public void PaketEinspielen(string datei)
     {

@@ -10,7 +10,7 @@ using System.Text.Json;
 /// unter den Anwendungsdaten.
 /// </para>
 /// </summary>
-public sealed record Zettelansicht(double Anteil = 0.4, string Schrift = "klein")
+public sealed record Zettelansicht(double Anteil = Zettelansicht.AnteilVorgabe, string Schrift = Zettelansicht.Klein)
 {
     private static readonly JsonSerializerOptions Json = new() { WriteIndented = true };
 
