@@ -145,8 +145,8 @@ public partial class MainWindow : Window
                 _faden.Abhaken(_gewaehlt, !_gewaehlt.Erledigt);
                 // After ticking, the selection jumps to the next point, staying put when Naechster
                 // returns null; reopening a point keeps it selected.
-                Punkt naeher = _gewaehlt.Erledigt ? (_faden.Naechster() ?? _gewaehlt) : _gewaehlt;
-                _gewaehlt = naeher; Speichern(); Zeigen(); Waehlen(naeher);
+                Punkt naechster = _gewaehlt.Erledigt ? (_faden.Naechster() ?? _gewaehlt) : _gewaehlt;
+                _gewaehlt = naechster; Speichern(); Zeigen(); Waehlen(naechster);
                 e.Handled = true;
             }
             return;

@@ -138,12 +138,12 @@ public static class Trainingspaket
         var bilder = new Dictionary<string, byte[]>(StringComparer.OrdinalIgnoreCase);
         // Only entries directly under "bilder/" with a plain file name are read; others, including
         // "..\" paths, are skipped without error.
-        foreach (var eintag in zip.Entries)
+        foreach (var bildeintrag in zip.Entries)
         {
-            if (!eintag.FullName.StartsWith(Bilderpfad, StringComparison.Ordinal)) continue;
-            var name = eintag.FullName[Bilderpfad.Length..];
+            if (!bildeintrag.FullName.StartsWith(Bilderpfad, StringComparison.Ordinal)) continue;
+            var name = bildeintrag.FullName[Bilderpfad.Length..];
             if (!NameTaugt(name)) continue;
-            using var strom = eintag.Open();
+            using var strom = bildeintrag.Open();
             using var daten = new MemoryStream();
             strom.CopyTo(daten);
             // A later entry with the same name, in any case, replaces an earlier one.

@@ -1,7 +1,5 @@
 namespace RoterFaden.Gliederung;
 
-using System.Text.Json;
-
 /// <summary>
 /// Die Uhr des Vortrags und das, was sie misst.
 /// <para>
@@ -9,7 +7,7 @@ using System.Text.Json;
 /// fängt die Uhr beim ersten <c>Weiter</c> neu zu zählen an.
 /// </para>
 /// </summary>
-public sealed partial class Vortragsuhr
+public sealed class Vortragsuhr
 {
     private readonly Func<DateTime> _jetzt;
     /// <summary>

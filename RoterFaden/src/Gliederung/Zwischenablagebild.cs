@@ -50,7 +50,7 @@ public static class Zwischenablagebild
         // Row stride rounds each row up to a multiple of 4 bytes; e.g. width 3 at 24 bits gives
         // (72+31)/32*4 = 12 bytes, of which 9 hold pixels.
         int zeile = ((breite * bitTiefe + 31) / 32) * 4;                    // je Zeile auf 4 Byte, rechts ggfs. Fuellung
-        long vorhanden = dib.Length - (long)pixelBeginn;
+        long vorhanden = dib.Length - pixelBeginn;
         // Checked in long so that stride times height cannot overflow before the comparison; every
         // source byte read in the loop lies inside this range.
         if (vorhanden < (long)zeile * hoch)                                 return null;
